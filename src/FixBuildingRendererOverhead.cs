@@ -6,9 +6,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using Logger = Jotunn.Logger;
+using Logger = ValheimCommunityPatch.Logger;
 
 namespace ValheimCommunityPatch
 {

@@ -42,7 +42,7 @@ namespace ValheimCommunityPatch
     internal static void Unhook(MethodBase original, Type hookClass)
     {
       if (original == null) return;
-      Patches info = Harmony.GetPatchInfo(original);
+      HarmonyLib.Patches info = Harmony.GetPatchInfo(original);
       if (info == null) return;
 
       // Only patches owned by this id and declared on hookClass are picked, so other mods' and

@@ -4,11 +4,7 @@ namespace ValheimCommunityPatch
     using BepInEx;
     using BepInEx.Configuration;
     using BepInEx.Logging;
-    using GUIFramework;
     using HarmonyLib;
-    using Jotunn.Managers;
-    using Jotunn.Utils;
-    using SimpleMeshCombine;
     using UnityEngine;
 
     internal static class HearthBelowCompat

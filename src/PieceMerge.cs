@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;

@@ -11,7 +11,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Jotunn.Configs;
 using ValheimCommunityPatch;
 
 namespace ValheimCommunityPatch.Patches.Correctness;

@@ -7,7 +7,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Jotunn.Configs;
 using ValheimCommunityPatch;
 
 namespace ValheimCommunityPatch.Patches.Correctness;

@@ -6,7 +6,6 @@ using System.Threading;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using VCPCore;
 
 namespace ValheimCommunityPatch.Patches.Performance
 {

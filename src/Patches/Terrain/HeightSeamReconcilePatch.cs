@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using ValheimCommunityPatch.Configuration;
-using ValheimCommunityPatch.Infrastructure;
 
 namespace ValheimCommunityPatch.Patches.Terrain
 {

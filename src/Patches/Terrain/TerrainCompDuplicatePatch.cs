@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using Logger = Jotunn.Logger;
+using Logger = ValheimCommunityPatch.Logger;
 
 namespace ValheimCommunityPatch.Patches.Terrain;
 

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+
+namespace ValheimCommunityPatch
+{
+    // Every fix's switch and the name it was bound under.
+    internal static class FixRegistry
+    {
+        private static readonly Dictionary<Type, FixSwitch> Switches = new Dictionary<Type, FixSwitch>();
+        private static readonly Dictionary<Type, string> Names = new Dictionary<Type, string>();
+
+        internal static FixSwitch SwitchOf(Type fix)
+        {
+            lock (Switches)
+            {
+                if (!Switches.TryGetValue(fix, out FixSwitch fixSwitch))
+                {
+                    fixSwitch = new FixSwitch();
+                    Switches[fix] = fixSwitch;
+                }
+                return fixSwitch;
+            }
+        }
+
+        internal static void Name(Type fix, string name)
+        {
+            lock (Switches) Names[fix] = name;
+        }
+
+        // Turns the fix off for this session.
+        internal static void MarkStoodDown(Type fix)
+        {
+            SwitchOf(fix).TurnOff();
+        }
+
+        // The fix a hook class belongs to: the class itself or the nearest class it is nested in that is a fix.
+        internal static Type FixOf(Type hookClass)
+        {
+            for (Type t = hookClass; t != null; t = t.DeclaringType)
+            {
+                bool known;
+                lock (Switches) known = Names.ContainsKey(t) || Switches.ContainsKey(t);
+                if (known || t.IsDefined(typeof(ModDisableableAttribute), false) || t.IsDefined(typeof(PatchSideAttribute), false))
+                    return t;
+            }
+            return null;
+        }
+
+        internal static string DisplayName(Type fix)
+        {
+            lock (Switches) return Names.TryGetValue(fix, out string name) ? name : fix.Name;
+        }
+
+        // A fix marked [ModDisableable] is turned off once some of its hooks are gone.
+        internal static bool TurnOffForMissingHooks(Type fix)
+        {
+            if (!fix.IsDefined(typeof(ModDisableableAttribute), false))
+                return false;
+            MarkStoodDown(fix);
+            return true;
+        }
+    }
+}

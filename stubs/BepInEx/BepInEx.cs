@@ -1,0 +1,112 @@
+// Stand-in for the BepInEx mod loader: the plugin base class, its attribute and info, the chainloader's
+// plugin table and load step, the paths it uses and its main-thread helper. Only what the plugin and the
+// example host call.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new Version(Version);
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; set; }
+        public BaseUnityPlugin Instance { get; set; }
+        public string Location { get; set; }
+    }
+
+    public static class Paths
+    {
+        // Set by the host before plugins load: the folder that holds each plugin's .cfg file.
+        public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "config");
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin metadata = (BepInPlugin)GetType().GetCustomAttributes(typeof(BepInPlugin), false)[0];
+            Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info);
+            Info = info ?? new PluginInfo { Metadata = metadata };
+            Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
+        }
+
+        public PluginInfo Info { get; }
+        public ConfigFile Config { get; }
+        protected ManualLogSource Logger { get; }
+    }
+
+    // Runs work handed over from other threads on the main thread, at the next Update.
+    public class ThreadingHelper
+    {
+        private readonly List<Action> _pending = new List<Action>();
+
+        public static ThreadingHelper Instance { get; } = new ThreadingHelper();
+
+        public void StartSyncInvoke(Action action)
+        {
+            lock (_pending) _pending.Add(action);
+        }
+
+        // Called by whoever drives the game's frames.
+        public void Update()
+        {
+            Action[] run;
+            lock (_pending)
+            {
+                run = _pending.ToArray();
+                _pending.Clear();
+            }
+            foreach (Action action in run) action();
+        }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // The load step: each plugin class found in the given assemblies is registered, created on the
+        // manager object and so woken (Awake), in file order.
+        public static void Start(IEnumerable<string> pluginPaths)
+        {
+            GameObject manager = new GameObject("BepInEx_Manager");
+            foreach (string path in pluginPaths)
+            {
+                foreach (Type type in Assembly.LoadFrom(path).GetTypes())
+                {
+                    if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
+                    object[] attrs = type.GetCustomAttributes(typeof(BepInPlugin), false);
+                    if (attrs.Length == 0) continue;
+                    BepInPlugin metadata = (BepInPlugin)attrs[0];
+                    PluginInfo info = new PluginInfo { Metadata = metadata, Location = path };
+                    PluginInfos[metadata.GUID] = info;
+                    Console.WriteLine("[Info   :   BepInEx] Loading [" + metadata.Name + " " + metadata.Version + "]");
+                    info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                }
+            }
+        }
+    }
+}
