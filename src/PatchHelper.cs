@@ -40,7 +40,7 @@ namespace ValheimCommunityPatch
                 List<Label> labels = matcher.Instruction.ExtractLabels();
                 List<ExceptionBlock> blocks = matcher.Instruction.ExtractBlocks();
                 matcher.RemoveInstructions(match.Length)
-                    .Insert(replacement.Select(c => c.Clone()).ToArray())
+                    .Insert(replacement.Select(c => new CodeInstruction(c)).ToArray())
                     .AddLabels(labels);
                 matcher.Instruction.blocks.AddRange(blocks);
                 matcher.Advance(replacement.Length).MatchStartForward(match);
@@ -61,7 +61,7 @@ namespace ValheimCommunityPatch
         // A copy the caller may edit without changing the input.
         internal static List<CodeInstruction> Copy(IEnumerable<CodeInstruction> instructions)
         {
-            return instructions.Select(c => c.Clone()).ToList();
+            return instructions.Select(c => new CodeInstruction(c)).ToList();
         }
 
         internal static void WarnOnce(string message)

@@ -33,6 +33,7 @@ namespace ValheimCommunityPatch
             SwitchFaceButtonGlyphPatch.BindConfig();
             TeleportLightingPatch.BindConfig();
             TreasureChestDiscoveryPatch.BindConfig();
+            ClutterGroundDataPatch.BindConfig();
             ConfigWatcherPollingPatch.BindConfig();
             GrassBuildThreadPatch.BindConfig();
             PieceRenderBatchPatch.BindConfig();
@@ -44,7 +45,15 @@ namespace ValheimCommunityPatch
             foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
             {
                 if (RunMode.IsHeadless && PatchSideAttribute.Of(type) == Side.Client) continue;
-                harmony.CreateClassProcessor(type).Patch();
+                // One fix that cannot be applied leaves the others in place.
+                try
+                {
+                    harmony.CreateClassProcessor(type).Patch();
+                }
+                catch (Exception e)
+                {
+                    Logger.LogError(type.FullName + " could not be applied: " + e.Message);
+                }
             }
             HookAudit.Snapshot(harmony);
             Logger.LogInfo("Loaded with " + harmony.GetPatchedMethods().Count() + " patched methods.");

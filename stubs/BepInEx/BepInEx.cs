@@ -19,12 +19,12 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
+            this.Version = new System.Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
+        public System.Version Version { get; }
     }
 
     public class PluginInfo

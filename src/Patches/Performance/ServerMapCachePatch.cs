@@ -452,7 +452,7 @@ namespace ValheimCommunityPatch.Patches.Performance
             /// missing, the plain Minimap patches handle caching.
             /// </summary>
             internal static bool Active => (_active ??= Generate != null && PatchHelper.HasHook(Generate, typeof(GenerateHook))
-                && PatchHelper.HasHook(AccessTools.DeclaredMethod(typeof(Minimap), nameof(Minimap.GenerateWorldMap)), typeof(UploadHook))).Value;
+                && PatchHelper.HasHook(AccessTools.DeclaredMethod(typeof(Minimap), nameof(Minimap.GenerateWorldMap)), typeof(UploadHook)));
 
             internal static bool Resolve()
             {

@@ -82,7 +82,7 @@ internal static class TerrainCompDuplicatePatch
 
             if (keptCompiler.m_hmap != null)
             {
-                keptCompiler.m_hmap.Poke(0, false);
+                keptCompiler.m_hmap.Poke(false, false);
             }
         }
 

@@ -1,0 +1,5 @@
+// Stand-in for the engine's ForceMode (UnityEngine).
+namespace UnityEngine
+{
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+}
