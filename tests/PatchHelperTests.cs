@@ -14,6 +14,27 @@ public class PatchHelperTests
     private static void Postfix() { }
 
     [Fact]
+    public void AnotherOwnersTranspilerMakesDamageReactionOrderStandDown()
+    {
+        MethodInfo onDamaged = AccessTools.Method(typeof(SEMan), nameof(SEMan.OnDamaged));
+        Harmony other = new Harmony("frost.mod");
+        other.Patch(onDamaged, transpiler: new HarmonyMethod(AccessTools.Method(typeof(PatchHelperTests), nameof(Transpiler))));
+        try
+        {
+            var shield = new SE_Shield { m_absorbDamage = 4f };
+            var react = new SE_React();
+            new SEMan(null) { m_statusEffects = { shield, react } }.OnDamaged(new HitData { m_damage = { m_damage = 10f } }, null);
+            // The held order: the shield absorbs before the reaction sees the hit.
+            Assert.Equal(new[] { 6f }, react.m_reactedTo);
+            Assert.True(PluginFixture.Logged("Status effect hit handling is changed by frost.mod, so 'Fix Damage Reaction Order' stands down"));
+        }
+        finally
+        {
+            other.UnpatchAll("frost.mod");
+        }
+    }
+
+    [Fact]
     public void TakeoverCountsOnlyOtherOwnersHooksOfTheAskedKinds()
     {
         MethodInfo target = AccessTools.Method(typeof(PatchHelperTests), nameof(Target));

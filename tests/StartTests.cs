@@ -39,6 +39,27 @@ public class StartTests
             .Where(p => p.owner == Plugin.Guid).Select(p => FixRegistry.FixOf(p.PatchMethod.DeclaringType)).ToArray();
     }
 
+    [Fact]
+    public void FixSetToFalseInTheConfigFileLeavesTheGamesBehaviour()
+    {
+        ZInput.m_glyphSheet = "switch2";
+        ZInput.m_boundButtons["Jump"] = "button_a";
+        string text = File.ReadAllText(PluginFixture.ConfigFilePath);
+        try
+        {
+            File.WriteAllText(PluginFixture.ConfigFilePath, text.Replace("Fix Switch Button Glyphs = true", "Fix Switch Button Glyphs = false"));
+            ValConfig.cfg.Reload();
+            Assert.Equal("<sprite=\"switch2\" name=\"button_a\">", ZInput.GetBoundKeyString("Jump"));
+        }
+        finally
+        {
+            File.WriteAllText(PluginFixture.ConfigFilePath, text);
+            ValConfig.cfg.Reload();
+            ZInput.m_glyphSheet = "xbox";
+        }
+        Assert.Equal("<sprite=\"xbox\" name=\"button_a\">", ZInput.GetBoundKeyString("Jump"));
+    }
+
     [ModDisableable]
     private static class AuditedFix
     {
