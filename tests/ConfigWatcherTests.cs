@@ -14,7 +14,6 @@ public class ConfigWatcherTests
     [Fact]
     public void Watcher_ScansAtTheSetInterval_AndStillSeesEdits()
     {
-        lock (PluginFixture.Log) foreach (var l in PluginFixture.Log) if (l.Contains("Watcher")) System.Console.WriteLine("LOG " + l);
         Assert.False(PluginFixture.Logged("DefaultWatcher"));
         Assert.False(PluginFixture.Logged("Fix Config Watcher Polling", "stands down"));
         string dir = Path.Combine(Path.GetTempPath(), "vcp-watch-" + Guid.NewGuid().ToString("N"));
@@ -27,10 +26,12 @@ public class ConfigWatcherTests
         Stopwatch clock = Stopwatch.StartNew();
         try
         {
+            // Mono reads the variable as each watcher is made.
             FileSystemWatcher watcher;
+            string managed = Environment.GetEnvironmentVariable("MONO_MANAGED_WATCHER");
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "1");
             try { watcher = new FileSystemWatcher(dir); }
-            finally { Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", null); }
+            finally { Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", managed); }
             using (watcher)
             {
                 Assert.Equal("System.IO.DefaultWatcher", typeof(FileSystemWatcher).GetField("watcher",

@@ -1,8 +1,8 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using ValheimCommunityPatch;
 using UnityEngine;
+using ValheimCommunityPatch;
 using ValheimCommunityPatch.Patches.Correctness;
 using Xunit;
 
@@ -28,8 +28,8 @@ public class LightingTests : IDisposable
         GameObject env = new GameObject("reflection");
         env.transform.SetParent(_world.transform);
         _reflection = env.AddComponent<ReflectionUpdate>();
-        _reflection.m_probe1 = new GameObject("probe1").AddComponent<ReflectionProbe>();
-        _reflection.m_probe2 = new GameObject("probe2").AddComponent<ReflectionProbe>();
+        _reflection.m_probe1 = NewProbe(env);
+        _reflection.m_probe2 = NewProbe(env);
         Time.time = 0f;
     }
 
@@ -39,6 +39,13 @@ public class LightingTests : IDisposable
         ZNet.instance = _savedNet;
         UnityEngine.Object.Destroy(_world);
         UnityEngine.Object.Destroy(_player.gameObject);
+    }
+
+    private static ReflectionProbe NewProbe(GameObject parent)
+    {
+        GameObject go = new GameObject("probe");
+        go.transform.SetParent(parent.transform);
+        return go.AddComponent<ReflectionProbe>();
     }
 
     private static Player NewPlayer()
@@ -61,13 +68,15 @@ public class LightingTests : IDisposable
         }
     }
 
-    private static Thunder NewThunder(float flickerTtl, float timeout)
+    // A thunder whose flash prefab has a flicker in a child and a timed destruction at its root.
+    private Thunder NewThunder(float flickerTtl, float timeout)
     {
         GameObject flash = new GameObject("flash");
-        new GameObject("light").transform.SetParent(flash.transform);
-        flash.transform.GetChild(0).gameObject.AddComponent<LightFlicker>().m_ttl = flickerTtl;
+        GameObject light = new GameObject("light");
+        light.transform.SetParent(flash.transform);
+        light.AddComponent<LightFlicker>().m_ttl = flickerTtl;
         flash.AddComponent<TimedDestruction>().m_timeout = timeout;
-        Thunder thunder = new GameObject("thunder").AddComponent<Thunder>();
+        Thunder thunder = _world.AddComponent<Thunder>();
         thunder.m_flashEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = flash } };
         return thunder;
     }
@@ -171,6 +180,7 @@ public class LightingTests : IDisposable
     {
         MethodInfo update = AccessTools.Method(typeof(ReflectionUpdate), nameof(ReflectionUpdate.Update));
         Harmony harmony = new Harmony(Plugin.Guid);
+        Assert.True(LightningFlashLightingPatch.Enabled.Value);
         harmony.Unpatch(update, HarmonyPatchType.All, Plugin.Guid);
         try
         {

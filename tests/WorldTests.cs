@@ -176,8 +176,8 @@ public class WorldTests : IDisposable
     {
         Pathfinding pathfinding = NewPathfinding();
         Pathfinding.NavMeshTile busy = Tile(pathfinding, 0, 0f, 42000);
-        // Runs one clean-up a second later with the busy tile holding that many links; true when a
-        // tile left idle for 15 s was dropped.
+        // Runs one clean-up 2 s later (past the fix's 1 s count interval) with the busy tile holding
+        // that many links; true when a tile left idle for 15 s was dropped.
         bool DropsAt(int links)
         {
             Time.time += 2f;

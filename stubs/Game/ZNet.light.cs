@@ -3,7 +3,7 @@ using UnityEngine;
 
 public partial class ZNet
 {
-    // Where this peer is taken to be; the game moves it after the player, so it lags behind a teleport.
+    // Where this peer is taken to be; whoever runs the session sets it.
     public Vector3 m_referencePosition;
 
     public Vector3 GetReferencePosition()
