@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace ValheimCommunityPatch
 {
@@ -46,9 +47,14 @@ namespace ValheimCommunityPatch
             return null;
         }
 
+        // The name the fix was bound under, else the name it gives itself, else its class name.
         internal static string DisplayName(Type fix)
         {
-            lock (Switches) return Names.TryGetValue(fix, out string name) ? name : fix.Name;
+            lock (Switches)
+            {
+                if (Names.TryGetValue(fix, out string name)) return name;
+            }
+            return fix.GetField("FixName", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as string ?? fix.Name;
         }
 
         // A fix marked [ModDisableable] is turned off once some of its hooks are gone.
