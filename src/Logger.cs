@@ -7,8 +7,8 @@ namespace ValheimCommunityPatch
     {
         private static readonly ManualLogSource Source = BepInEx.Logging.Logger.CreateLogSource("ValheimCommunityPatch");
 
-        // Whether callers should build debug-only messages.
-        internal static bool DebugEnabled { get; set; }
+        // Whether callers build debug-only messages; the log's listeners decide which levels they show.
+        internal static bool DebugEnabled { get; set; } = true;
 
         internal static void LogDebug(object message) => Source.LogDebug(message);
 

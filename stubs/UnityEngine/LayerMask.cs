@@ -3,14 +3,13 @@ namespace UnityEngine
 {
     public partial struct LayerMask
     {
-        private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" ,
+        private static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
             "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
 
         public int value { get; set; }
 
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-
 
         public static int NameToLayer(string name)
         {
@@ -25,13 +24,6 @@ namespace UnityEngine
                 if (free >= 0 && !string.IsNullOrEmpty(name)) s_Names[free] = name;
                 return free;
             }
-        }
-
-        public static int GetMask(params string[] names)
-        {
-            int mask = 0;
-            foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
         }
     }
 }

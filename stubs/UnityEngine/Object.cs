@@ -16,7 +16,6 @@ namespace UnityEngine
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
         public int GetInstanceID() => m_InstanceID;
 
-        // True once Destroy or DestroyImmediate ran on this object.
         protected internal bool IsDestroyed => m_Destroyed;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
@@ -29,9 +28,6 @@ namespace UnityEngine
 
         // The engine destroys at the end of the frame; here an object is destroyed at once.
         public static void Destroy(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
 
         internal virtual void DestroyNow() => m_Destroyed = true;
 

@@ -11,7 +11,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
 
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(m_Normal, p) + m_Distance;
         public override string ToString() => string.Format("(normal:{0}, distance:{1:F2})", m_Normal, m_Distance);
     }
 }

@@ -5,8 +5,7 @@ namespace UnityEngine
     {
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 worldCenterOfMass => transform.position;
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
