@@ -63,7 +63,7 @@ namespace ValheimCommunityPatch
         }
 
         // This mod's patches on a method, by Harmony owner.
-        private static IEnumerable<Patch> Mine(HarmonyLib.Patches info)
+        internal static IEnumerable<Patch> Mine(HarmonyLib.Patches info)
         {
             return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
                 .Where(p => p.owner == "BralaDex.ValheimCommunityPatch" && p.PatchMethod != null);

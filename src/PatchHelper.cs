@@ -77,8 +77,7 @@ namespace ValheimCommunityPatch
         internal static bool HasHook(MethodBase method, System.Type hookClass)
         {
             HarmonyLib.Patches info = method == null ? null : Harmony.GetPatchInfo(method);
-            return info != null && info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
-                .Any(p => p.owner == Plugin.Guid && p.PatchMethod?.DeclaringType == hookClass);
+            return info != null && HookAudit.Mine(info).Any(p => p.PatchMethod.DeclaringType == hookClass);
         }
     }
 }

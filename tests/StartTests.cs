@@ -34,9 +34,7 @@ public class StartTests
 
     private static Type[] HookOwners(MethodBase method)
     {
-        HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
-        return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
-            .Where(p => p.owner == Plugin.Guid).Select(p => FixRegistry.FixOf(p.PatchMethod.DeclaringType)).ToArray();
+        return HookAudit.Mine(Harmony.GetPatchInfo(method)).Select(p => FixRegistry.FixOf(p.PatchMethod.DeclaringType)).ToArray();
     }
 
     [Fact]
