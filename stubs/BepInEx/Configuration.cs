@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
@@ -88,8 +89,23 @@ namespace BepInEx.Configuration
         internal static string Text(object value) =>
             value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        internal void SetSerialized(string text) =>
-            BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text) : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+        // A value that can't be read is logged as a warning and leaves the entry as it was.
+        internal void SetSerialized(string text)
+        {
+            object value;
+            try
+            {
+                value = SettingType.IsEnum ? Enum.Parse(SettingType, text) : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+            }
+            catch (Exception e)
+            {
+                Log.LogWarning($"[{Definition.Section}] {Definition.Key} = {text} can't be read, so the entry keeps {Text(BoxedValue)}: {e.Message}");
+                return;
+            }
+            BoxedValue = value;
+        }
+
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase

@@ -92,7 +92,9 @@ namespace UnityEngine
             return go;
         }
 
-        // A shallow copy of the component's own fields; references to objects inside the cloned tree point at their clones.
+        // Copies the component's fields as the engine serializes them: lists, arrays and structs get copies of their own, and
+        // references to objects inside the cloned tree point at their clones. Other collections, such as dictionaries, are not
+        // serialized: the clone keeps what its own field initializers made.
         private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
@@ -100,17 +102,26 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     object v = f.GetValue(from);
-                    if (v is Object o && map.TryGetValue(o, out Object mapped)) v = mapped;
-                    else if (v is Object[] arr)
-                    {
-                        var copy = (Object[])arr.Clone();
-                        for (int i = 0; i < copy.Length; i++)
-                            if (!ReferenceEquals(copy[i], null) && map.TryGetValue(copy[i], out Object m)) copy[i] = m;
-                        v = copy;
-                    }
-                    f.SetValue(to, v);
+                    if (v is IEnumerable && !(v is string) && !(v is IList)) continue;
+                    f.SetValue(to, CopyValue(v, map));
                 }
             }
+        }
+
+        private static object CopyValue(object v, Dictionary<Object, Object> map)
+        {
+            if (v is Object o) return map.TryGetValue(o, out Object mapped) ? mapped : o;
+            if (v is IList list)
+            {
+                var copy = v is Array arr ? (IList)arr.Clone() : (IList)Activator.CreateInstance(v.GetType(), list);
+                for (int i = 0; i < copy.Count; i++) copy[i] = CopyValue(copy[i], map);
+                return copy;
+            }
+            // A boxed struct is already a copy; its fields are copied in turn.
+            if (v != null && v.GetType().IsValueType && !v.GetType().IsPrimitive && !v.GetType().IsEnum)
+                foreach (FieldInfo f in v.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    f.SetValue(v, CopyValue(f.GetValue(v), map));
+            return v;
         }
     }
 
