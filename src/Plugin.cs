@@ -8,8 +8,12 @@ using ValheimCommunityPatch.Patches.Terrain;
 
 namespace ValheimCommunityPatch
 {
-    // The class the mod loader creates: binds every fix's config, then applies the fixes' patches.
+    // The class the mod loader creates, after the mods that fixes look for while it loads, when present:
+    // binds every fix's config, then applies the fixes' patches.
     [BepInPlugin(Guid, "Valheim Community Patch", "1.0.0")]
+    [BepInDependency(HearthBelowCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RareDropPityPatch.SaveYourLuckGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ServerMapCachePatch.ExpandWorldSizeGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         // Also the Harmony id that the plugin's own hooks are told apart by.

@@ -151,7 +151,7 @@ public class MapCacheTests : IDisposable
         }
     }
 
-    // Expand World Size as the mod loader brings it in before this plugin: registered, with its prefix on the
+    // Expand World Size as the mod loader brings it in before this plugin: loaded, so that it puts its prefix on the
     // map generation, and the fix's hooks on its fill applied, as in a run that started with it.
     private sealed class ExpandWorldSizeLoaded : IDisposable
     {
@@ -160,11 +160,7 @@ public class MapCacheTests : IDisposable
 
         internal ExpandWorldSizeLoaded()
         {
-            var info = new PluginInfo { Metadata = new BepInPlugin(ServerMapCachePatch.ExpandWorldSizeGuid, "Expand World Size", "1.0.0") };
-            Chainloader.PluginInfos[info.Metadata.GUID] = info;
-            info.Instance = new GameObject("Expand World Size").AddComponent<ExpandWorldSizePlugin>();
-            _ews.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.GenerateWorldMap)),
-                prefix: new HarmonyMethod(typeof(MapGeneration), nameof(MapGeneration.GenerateWorldMapPrefix)));
+            Chainloader.Start(new[] { typeof(ExpandWorldSizePlugin).Assembly.Location });
             Restart(false);
             _plugin.CreateClassProcessor(typeof(ServerMapCachePatch.ExpandWorldSize.GenerateHook)).Patch();
             _plugin.CreateClassProcessor(typeof(ServerMapCachePatch.ExpandWorldSize.UploadHook)).Patch();

@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx mod loader: the plugin base class, its attribute and info, the chainloader's
+// Stand-in for the BepInEx mod loader: the plugin base class, its attributes and info, the chainloader's
 // plugin table and load step, the paths it uses and its main-thread helper. Only what the plugin and the
 // example host call.
 using System;
@@ -25,6 +25,26 @@ namespace BepInEx
         public string GUID { get; }
         public string Name { get; }
         public System.Version Version { get; }
+    }
+
+    // A plugin that must load after another; the chainloader loads it after that plugin when it is present.
+    // Only the order is kept here: an absent dependency is skipped, whatever its flags.
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags
+        {
+            HardDependency = 1,
+            SoftDependency = 2,
+        }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+        }
+
+        public string DependencyGUID { get; }
     }
 
     public class PluginInfo
@@ -89,24 +109,33 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         // The load step: each plugin class found in the given assemblies is registered, created on the
-        // manager object and so woken (Awake), in file order.
+        // manager object and so woken (Awake), in the given order, except that a plugin is loaded after those
+        // of its dependencies that are among them; a dependency that is absent is skipped.
         public static void Start(IEnumerable<string> pluginPaths)
         {
-            GameObject manager = new GameObject("BepInEx_Manager");
+            var found = new List<(Type type, string path)>();
             foreach (string path in pluginPaths)
-            {
                 foreach (Type type in Assembly.LoadFrom(path).GetTypes())
-                {
-                    if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
-                    object[] attrs = type.GetCustomAttributes(typeof(BepInPlugin), false);
-                    if (attrs.Length == 0) continue;
-                    BepInPlugin metadata = (BepInPlugin)attrs[0];
-                    PluginInfo info = new PluginInfo { Metadata = metadata, Location = path };
-                    PluginInfos[metadata.GUID] = info;
-                    Console.WriteLine("[Info   :   BepInEx] Loading [" + metadata.Name + " " + metadata.Version + "]");
-                    info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
-                }
+                    if (!type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.IsDefined(typeof(BepInPlugin), false))
+                        found.Add((type, path));
+            var byGuid = new Dictionary<string, (Type type, string path)>();
+            foreach (var plugin in found) byGuid[Metadata(plugin.type).GUID] = plugin;
+            GameObject manager = new GameObject("BepInEx_Manager");
+            var started = new HashSet<Type>();
+            void Load((Type type, string path) plugin)
+            {
+                if (!started.Add(plugin.type)) return;
+                foreach (BepInDependency dependency in plugin.type.GetCustomAttributes(typeof(BepInDependency), false))
+                    if (byGuid.TryGetValue(dependency.DependencyGUID, out var needed)) Load(needed);
+                BepInPlugin metadata = Metadata(plugin.type);
+                PluginInfo info = new PluginInfo { Metadata = metadata, Location = plugin.path };
+                PluginInfos[metadata.GUID] = info;
+                Console.WriteLine("[Info   :   BepInEx] Loading [" + metadata.Name + " " + metadata.Version + "]");
+                info.Instance = (BaseUnityPlugin)manager.AddComponent(plugin.type);
             }
+            foreach (var plugin in found) Load(plugin);
         }
+
+        private static BepInPlugin Metadata(Type type) => (BepInPlugin)type.GetCustomAttributes(typeof(BepInPlugin), false)[0];
     }
 }

@@ -1,8 +1,10 @@
-// Stand-in for the Expand World Size plugin: its plugin class and its map generation, which fills the map's
-// pixels on a worker thread and uploads them on the main thread. Only what the map cache fix reads.
+// Stand-in for the Expand World Size plugin: its plugin class, which hooks the map generation when woken, and
+// its map generation, which fills the map's pixels on a worker thread and uploads them on the main thread.
+// Only what the map cache fix reads.
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ExpandWorldSize
@@ -10,6 +12,12 @@ namespace ExpandWorldSize
     [BepInPlugin("expand_world_size", "Expand World Size", "1.0.0")]
     public partial class ExpandWorldSizePlugin : BaseUnityPlugin
     {
+        // Woken by the loader: its prefix goes on Minimap.GenerateWorldMap under its own Harmony id, its guid.
+        private void Awake()
+        {
+            new Harmony(Info.Metadata.GUID).Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.GenerateWorldMap)),
+                prefix: new HarmonyMethod(typeof(MapGeneration), nameof(MapGeneration.GenerateWorldMapPrefix)));
+        }
     }
 
     public static partial class MapGeneration
