@@ -64,7 +64,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = (BepInPlugin)GetType().GetCustomAttributes(typeof(BepInPlugin), false)[0];
+            BepInPlugin metadata = Chainloader.Metadata(GetType());
             Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info);
             Info = info ?? new PluginInfo { Metadata = metadata };
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
@@ -136,6 +136,6 @@ namespace BepInEx.Bootstrap
             foreach (var plugin in found) Load(plugin);
         }
 
-        private static BepInPlugin Metadata(Type type) => (BepInPlugin)type.GetCustomAttributes(typeof(BepInPlugin), false)[0];
+        internal static BepInPlugin Metadata(Type type) => (BepInPlugin)type.GetCustomAttributes(typeof(BepInPlugin), false)[0];
     }
 }
