@@ -546,7 +546,11 @@ namespace ValheimCommunityPatch
                     new LOD(0.5f, b.Near.ToArray()),
                     new LOD(0.1f, b.Far.ToArray())
                 });
+                // An inactive object's renderers have empty bounds, so the root is on only while
+                // the group is sized; nothing is drawn before Swap turns it on for good.
+                b.Root.SetActive(true);
                 lodg.RecalculateBounds();
+                b.Root.SetActive(false);
                 // A piece group's height divided by its size, then multiplied by the merged
                 // group's size, keeps the distance at which it switches. A group of size 4
                 // switching at 0.05 gives 0.0125, and a merged size of 20 then gives 0.25.

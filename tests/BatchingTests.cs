@@ -60,6 +60,29 @@ public class BatchingTests
     }
 
     [Fact]
+    public void MergedCellSwitchesAndCullsAtItsPiecesDistances()
+    {
+        try
+        {
+            WearNTear w = Piece(new Vector3(-60f, 0f, -60f), Mesh(true));
+            LODGroup g = w.gameObject.AddComponent<LODGroup>();
+            g.SetLODs(new[] { new LOD(0.02f, new Renderer[] { w.m_new.GetComponent<MeshRenderer>() }) });
+            g.size = 2f;
+            RunUntil(() => Hidden(w));
+
+            // One level culled at 0.01 per metre; the switch keeps the fallback 0.025. The quad's
+            // largest side is 2 m.
+            LOD[] lods = Entry(w).Cell.Root.GetComponent<LODGroup>().GetLODs();
+            Assert.Equal(0.05f, lods[0].screenRelativeTransitionHeight, 4);
+            Assert.Equal(0.02f, lods[1].screenRelativeTransitionHeight, 4);
+        }
+        finally
+        {
+            Cleanup();
+        }
+    }
+
+    [Fact]
     public void HighlightedPieceDrawsItselfUntilTheHighlightEnds()
     {
         try

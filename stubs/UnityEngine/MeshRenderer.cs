@@ -1,5 +1,5 @@
 // Stand-in for the engine's MeshRenderer: draws its object's MeshFilter mesh; its bounds are that
-// mesh's bounds carried into world space.
+// mesh's bounds carried into world space, and empty while it is off or its object inactive.
 namespace UnityEngine
 {
     public partial class MeshRenderer : Renderer
@@ -10,6 +10,7 @@ namespace UnityEngine
         {
             get
             {
+                if (!enabled || !gameObject.activeInHierarchy) return default;
                 MeshFilter f = GetComponent<MeshFilter>();
                 if (f == null || f.sharedMesh == null) return base.bounds;
                 Bounds local = f.sharedMesh.bounds;
