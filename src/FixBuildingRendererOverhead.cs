@@ -349,7 +349,7 @@ namespace ValheimCommunityPatch
                 MeshFilter f = r.GetComponent<MeshFilter>();
                 Mesh mesh = f != null ? f.sharedMesh : null;
                 if (mesh == null) { return "renderer without a mesh"; }
-                if (mesh.vertexCount > 65000) { return "mesh too large"; }
+                if (mesh.vertexCount > PieceMerge.MaxVertices) { return "mesh too large"; }
                 if (r.additionalVertexStreams != null) { return "extra vertex streams"; }
                 Matrix4x4 l2w = r.localToWorldMatrix;
                 // A negative determinant means mirrored scale, which flips triangle winding. A

@@ -50,10 +50,10 @@ namespace ValheimCommunityPatch
       List<MethodInfo> ours = new List<MethodInfo>();
       foreach (ReadOnlyCollection<Patch> patches in new[] { info.Prefixes, info.Postfixes, info.Transpilers, info.Finalizers })
         foreach (Patch p in patches)
-          if (p.owner == "BralaDex.ValheimCommunityPatch" && p.PatchMethod?.DeclaringType == hookClass)
+          if (p.owner == Plugin.Guid && p.PatchMethod?.DeclaringType == hookClass)
             ours.Add(p.PatchMethod);
 
-      Harmony harmony = new Harmony("BralaDex.ValheimCommunityPatch");
+      Harmony harmony = new Harmony(Plugin.Guid);
       foreach (MethodInfo m in ours) harmony.Unpatch(original, m);
     }
   }

@@ -125,10 +125,10 @@ namespace ValheimCommunityPatch
                 // index 1 give 2*3*1374 + 1*9321 = 17565.
                 var rng = new UnityRandom(PatchId.x * (PatchId.y * 1374) + index * 9321);
                 var fractalOffset = new Vector3(clutter.FractalOffset, 0.0f, 0.0f);
-                // 0.017453292 is pi/180. Cosine falls as tilt grows, so normal.y must lie in [cos
-                // MaxTilt, cos MinTilt]. For example, tilts 0..30 give [0.866, 1].
-                var maxY = Mathf.Cos(0.017453292f * clutter.MaxTilt);
-                var minY = Mathf.Cos(0.017453292f * clutter.MinTilt);
+                // Cosine falls as tilt grows, so normal.y must lie in [cos MaxTilt, cos MinTilt].
+                // For example, tilts 0..30 give [0.866, 1].
+                var maxY = Mathf.Cos(Mathf.Deg2Rad * clutter.MaxTilt);
+                var minY = Mathf.Cos(Mathf.Deg2Rad * clutter.MinTilt);
                 int amount;
                 switch (Quality)
                 {

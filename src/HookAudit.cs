@@ -66,7 +66,7 @@ namespace ValheimCommunityPatch
         internal static IEnumerable<Patch> Mine(HarmonyLib.Patches info)
         {
             return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
-                .Where(p => p.owner == "BralaDex.ValheimCommunityPatch" && p.PatchMethod != null);
+                .Where(p => p.owner == Plugin.Guid && p.PatchMethod != null);
         }
 
         // Checks the hooks once the world starts.
