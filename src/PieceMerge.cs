@@ -379,13 +379,13 @@ namespace ValheimCommunityPatch
             {
                 foreach (PiecePart part in e.Parts)
                 {
-                    // A null copy with drawn set is a mesh that is drawn but cannot be read. A
+                    // A null copy with failed set is a mesh that is drawn but cannot be read. A
                     // null copy without it is a mesh still to be waited for.
-                    if (PieceMeshCopy.Get(part.Mesh, out bool drawn) != null)
+                    if (PieceMeshCopy.Get(part.Mesh, out bool failed) != null)
                     {
                         continue;
                     }
-                    if (drawn)
+                    if (failed)
                     {
                         if (!Unreadable.Contains(e))
                         {

@@ -390,7 +390,7 @@ namespace ValheimCommunityPatch.Patches.Performance
         {
             // A patch can straddle up to four zones, one per corner. A patch inside a single zone
             // yields one distinct entry.
-            Vector2s[] inView =
+            Vector2s[] corners =
             {
                 ZoneSystem.GetZone(new Vector3(center.x - half, 0f, center.z - half)),
                 ZoneSystem.GetZone(new Vector3(center.x + half, 0f, center.z - half)),
@@ -399,7 +399,7 @@ namespace ValheimCommunityPatch.Patches.Performance
             };
 
             List<Vector2s> distinct = new List<Vector2s>(4);
-            foreach (Vector2s zone in inView)
+            foreach (Vector2s zone in corners)
             {
                 if (!distinct.Contains(zone))
                 {

@@ -100,10 +100,10 @@ namespace ValheimCommunityPatch.Patches.Performance
                         carries),
                 };
             }
-            bool applies = false;
+            bool takenOver = false;
             // Any single check that reports a takeover is enough to stand down.
-            foreach (TakeoverCheck check in _takeovers) applies |= check.TakenOver;
-            return !applies;
+            foreach (TakeoverCheck check in _takeovers) takenOver |= check.TakenOver;
+            return !takenOver;
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace ValheimCommunityPatch.Patches.Performance
             {
                 // Index 2 is the height texture, following the order in Textures. Decode reads it
                 // as exactly 2 bytes per pixel.
-                if (formats[2] != System.Convert.ToInt32(UnityEngine.Experimental.Rendering.GraphicsFormat.R16_SFloat)) return null;
+                if (formats[2] != (int)UnityEngine.Experimental.Rendering.GraphicsFormat.R16_SFloat) return null;
                 var decoder = new PixelDecoder();
                 decoder._biome = Layout((UnityEngine.Experimental.Rendering.GraphicsFormat)formats[0], out decoder._biomeBytes);
                 decoder._mask = Layout((UnityEngine.Experimental.Rendering.GraphicsFormat)formats[1], out decoder._maskBytes);
@@ -684,11 +684,11 @@ namespace ValheimCommunityPatch.Patches.Performance
             {
                 if (SystemInfo.IsFormatSupported(format, UnityEngine.Experimental.Rendering.GraphicsFormatUsage.Sample))
                     return new Texture2D(4, 1, format, UnityEngine.Experimental.Rendering.TextureCreationFlags.None);
-                TextureFormat texture = UnityEngine.Experimental.Rendering.GraphicsFormatUtility.GetTextureFormat(format);
+                TextureFormat textureFormat = UnityEngine.Experimental.Rendering.GraphicsFormatUtility.GetTextureFormat(format);
                 // This falls back to the legacy texture format, with the linear flag set as the
                 // inverse of sRGB.
-                return texture == default ? null
-                    : new Texture2D(4, 1, texture, false, !UnityEngine.Experimental.Rendering.GraphicsFormatUtility.IsSRGBFormat(format));
+                return textureFormat == default ? null
+                    : new Texture2D(4, 1, textureFormat, false, !UnityEngine.Experimental.Rendering.GraphicsFormatUtility.IsSRGBFormat(format));
             }
 
             private static Channel[] Layout(UnityEngine.Experimental.Rendering.GraphicsFormat format, out int bytesPerPixel)

@@ -363,10 +363,10 @@ namespace ValheimCommunityPatch.Patches.Terrain
             }
 
             var heights = hmap.m_heights;
-            var width = hmap.m_width + 1;
+            var side = hmap.m_width + 1;
             // The slot tables belong to one width. A map of any other width would index them
             // wrongly.
-            if (hmap.m_width != s_tableWidth || heights == null || heights.Count != width * width)
+            if (hmap.m_width != s_tableWidth || heights == null || heights.Count != side * side)
             {
                 return;
             }
