@@ -99,17 +99,17 @@ namespace ValheimCommunityPatch
             // The buffer has 10 slots. Slot 0 is never cleared or compared, so only slots 1 to 9
             // compete.
             float[] weights = _weights ?? (_weights = new float[10]);
-            float tai, tal;
-            WorldToNormalizedHM(point, out tai, out tal);
+            float x, y;
+            WorldToNormalizedHM(point, out x, out y);
 
             for (int i = 1; i < weights.Length; i++)
             {
                 weights[i] = 0f;
             }
-            weights[BiomeHelpers.ToIndex(_corners[0])] += Distance(tai, tal, 0f, 0f);
-            weights[BiomeHelpers.ToIndex(_corners[1])] += Distance(tai, tal, 1f, 0f);
-            weights[BiomeHelpers.ToIndex(_corners[2])] += Distance(tai, tal, 0f, 1f);
-            weights[BiomeHelpers.ToIndex(_corners[3])] += Distance(tai, tal, 1f, 1f);
+            weights[BiomeHelpers.ToIndex(_corners[0])] += CornerWeight(x, y, 0f, 0f);
+            weights[BiomeHelpers.ToIndex(_corners[1])] += CornerWeight(x, y, 1f, 0f);
+            weights[BiomeHelpers.ToIndex(_corners[2])] += CornerWeight(x, y, 0f, 1f);
+            weights[BiomeHelpers.ToIndex(_corners[3])] += CornerWeight(x, y, 1f, 1f);
 
             int best = 0;
             // Weights are never below zero inside the tile, so any slot beats this start. Because
@@ -199,7 +199,7 @@ namespace ValheimCommunityPatch
             y = delta.z / sz + 0.5f;
         }
 
-        private static float Distance(float x, float y, float rx, float ry)
+        private static float CornerWeight(float x, float y, float rx, float ry)
         {
             float dx = x - rx;
             float dy = y - ry;

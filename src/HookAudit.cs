@@ -118,18 +118,18 @@ namespace ValheimCommunityPatch
 
             // The CooperativeMods hint is added whenever that plugin is installed, whatever its
             // settings.
-            var avxKept = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ValheimAvxGuid, out var avx);
+            var avxLoaded = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ValheimAvxGuid, out var avx);
             string parts = "";
             parts += off.Count > 0
                 ? $" Turned off for this session, so the game's own behaviour applies: {string.Join(", ", off)}."
                 : "";
             parts += here.Count > 0 ? $" Running without some of their hooks: {string.Join(", ", here)}." : "";
-            parts += avxKept
+            parts += avxLoaded
                 ? " To keep them, add BralaDex.ValheimCommunityPatch to Compatibility.CooperativeMods in Valheim AVX's config."
                 : "";
             // That plugin is named as the cause only when its config has OverrideOtherMods on or a
             // non-blank ForceAvxMods.
-            Logger.LogWarning((avxKept && AvxRemovesHooks(avx) ? "Valheim AVX's Compatibility settings" : "Another mod")
+            Logger.LogWarning((avxLoaded && AvxRemovesHooks(avx) ? "Valheim AVX's Compatibility settings" : "Another mod")
                 + $" removed {missing.Count} of this mod's hooks after they attached." + parts);
         }
 

@@ -131,9 +131,9 @@ internal static class KallAspectPhasePatch
                 SpawnAbility spawn = obj.GetComponent<SpawnAbility>();
                 if (spawn != null && spawn.m_spawnPrefab != null)
                 {
-                    foreach (GameObject random in spawn.m_spawnPrefab)
+                    foreach (GameObject prefab in spawn.m_spawnPrefab)
                     {
-                        toVisit.Push(random);
+                        toVisit.Push(prefab);
                     }
                 }
 

@@ -101,16 +101,16 @@ namespace ValheimCommunityPatch.Patches.Correctness
                 return UnityEngine.Random.value;
             }
 
-            float framework = drop.m_chance;
+            float listedChance = drop.m_chance;
             // The key uses the listed chance, not the star-scaled one, so every star level shares
             // a countdown. With 0.05 the key is hash + 50 and range is 40.
-            int seed = drop.m_prefab.name.GetStableHashCode() + (int)(framework * 1000f);
-            int range = (int)(1f / framework * 2f);
+            int key = drop.m_prefab.name.GetStableHashCode() + (int)(listedChance * 1000f);
+            int range = (int)(1f / listedChance * 2f);
             // A scaled chance of 0.1 over a listed 0.05 counts as 2 kills.
-            int earned = WholeKills(chance / framework);
+            int earned = WholeKills(chance / listedChance);
 
             int left;
-            if (!CharacterDrop.s_pseudoCounter.TryGetValue(seed, out left))
+            if (!CharacterDrop.s_pseudoCounter.TryGetValue(key, out left))
             {
                 // A new countdown is the lower of two draws plus one, which favours short ones;
                 // range 40 gives 1 to 40.
@@ -126,20 +126,20 @@ namespace ValheimCommunityPatch.Patches.Correctness
             if (chance > CountdownLimit)
             {
                 bool hit = UnityEngine.Random.value <= chance;
-                CharacterDrop.s_pseudoCounter[seed] =
+                CharacterDrop.s_pseudoCounter[key] =
                     hit ? UnityEngine.Random.Range(0, range + 2) : Math.Max(left, 1);
                 return hit ? Hit : Miss;
             }
 
             if (left > 0)
             {
-                CharacterDrop.s_pseudoCounter[seed] = left;
+                CharacterDrop.s_pseudoCounter[key] = left;
                 return Miss;
             }
 
             // Kills past zero carry into the new countdown, at most earned - 1 of them: earned 3
             // with left -5 carries -2.
-            CharacterDrop.s_pseudoCounter[seed] =
+            CharacterDrop.s_pseudoCounter[key] =
                 UnityEngine.Random.Range(0, range + 2) + Math.Max(left, 1 - Math.Max(earned, 1));
             return Hit;
         }
@@ -178,29 +178,29 @@ namespace ValheimCommunityPatch.Patches.Correctness
 
             // The local loaded before m_chance is passed as the drop, and the one loaded before
             // the limit as Roll's chance.
-            CodeInstruction instance = code[load - 1];
-            CodeInstruction itemDrop = code[limit - 1];
+            CodeInstruction loadDrop = code[load - 1];
+            CodeInstruction loadChance = code[limit - 1];
 
             // Random.value becomes Roll(drop, chance).
-            code[roll].opcode = instance.opcode;
-            code[roll].operand = instance.operand;
+            code[roll].opcode = loadDrop.opcode;
+            code[roll].operand = loadDrop.operand;
             code.InsertRange(roll + 1, new[]
             {
-                new CodeInstruction(itemDrop.opcode, itemDrop.operand),
+                new CodeInstruction(loadChance.opcode, loadChance.operand),
                 new CodeInstruction(OpCodes.Call, RollMethod)
             });
 
             // The stored check becomes ClaimCountdown(check, drop).
             code.InsertRange(stored, new[]
             {
-                new CodeInstruction(instance.opcode, instance.operand).MoveLabelsFrom(code[stored]),
+                new CodeInstruction(loadDrop.opcode, loadDrop.operand).MoveLabelsFrom(code[stored]),
                 new CodeInstruction(OpCodes.Call, ClaimCountdownMethod)
             });
 
             // The 0.3 limit becomes LimitFor(drop).
-            code[limit].opcode = instance.opcode;
+            code[limit].opcode = loadDrop.opcode;
             // The constant's instruction is reused, keeping any labels on it.
-            code[limit].operand = instance.operand;
+            code[limit].operand = loadDrop.operand;
             code.Insert(limit + 1, new CodeInstruction(OpCodes.Call, LimitForMethod));
 
             return code;

@@ -48,15 +48,15 @@ internal static class TerrainCompDuplicatePatch
         {
             // Sorted ascending by edit count, so the last entry is the most-edited compiler and is
             // kept; on a tie, the one listed later in duplicates wins.
-            List<TerrainComp> survivors = zoneGroup.OrderBy(tc => tc.m_operations).ToList();
-            if (survivors.Count < 2)
+            List<TerrainComp> zoneCompilers = zoneGroup.OrderBy(tc => tc.m_operations).ToList();
+            if (zoneCompilers.Count < 2)
             {
                 continue;
             }
 
-            TerrainComp keptCompiler = survivors[survivors.Count - 1];
+            TerrainComp keptCompiler = zoneCompilers[zoneCompilers.Count - 1];
             Spares.Clear();
-            Spares.AddRange(survivors.Take(survivors.Count - 1));
+            Spares.AddRange(zoneCompilers.Take(zoneCompilers.Count - 1));
 
             foreach (TerrainComp spare in Spares)
             {
