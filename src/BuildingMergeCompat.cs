@@ -13,8 +13,7 @@ namespace ValheimCommunityPatch
         {
             // The loop does not stop at a batcher whose setting is off, so a later plugin can
             // still be reported.
-            var plugins = Chainloader.PluginInfos;
-            foreach (var entry in plugins)
+            foreach (var entry in Chainloader.PluginInfos)
             {
                 string guid = entry.Key;
 

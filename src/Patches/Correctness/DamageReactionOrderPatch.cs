@@ -36,7 +36,7 @@ internal static class DamageReactionOrderPatch
 	[HarmonyPriority(Priority.Last)]
 	private static bool Prefix(SEMan __instance, HitData hit, Character attacker, bool __runOriginal)
 	{
-		//另一个Prefix已将原方法判定为不运行 → 尊重并跳过。
+		// Another prefix has already kept the original from running: respect that and skip it.
 		if (!__runOriginal) return false;
 		// When another mod transpiles OnDamaged, the original, with that mod's changes, handles
 		// the hit.

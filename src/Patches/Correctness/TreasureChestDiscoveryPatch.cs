@@ -123,10 +123,10 @@ namespace ValheimCommunityPatch.Patches.Correctness {
 
             // Enabled and the stat are checked when a request arrives, so turning the fix off
             // later makes this handler ignore requests.
-            nview.Register<int>(SentName, new Action<long, int>((sender, keyHash) => {
+            nview.Register<int>(SentName, (sender, keyHash) => {
                 if (Enabled != null && Enabled.Value && IsTreasureStat(__instance.m_discoverStat))
                     __instance.RPC_Discovered(sender, keyHash);
-            }));
+            });
         }
     }
 }

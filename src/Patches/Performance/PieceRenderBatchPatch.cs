@@ -249,7 +249,7 @@ namespace ValheimCommunityPatch.Patches.Performance
             if (why != null)
                 return why;
 
-            PieceRenderBatchPatch.Props props = ReadProps(e.W);
+            Props props = ReadProps(e.W);
             if (props.Unknown)
                 return "material values";
             if (props.Transient)
@@ -757,20 +757,20 @@ namespace ValheimCommunityPatch.Patches.Performance
                     ZLog.Log("Meshfilter missing mesh " + filter.gameObject.name);
                     continue;
                 }
-                GameObject gameObject = new GameObject();
-                gameObject.layer = frag;
-                gameObject.transform.position = filter.transform.position;
-                gameObject.transform.rotation = filter.transform.rotation;
-                gameObject.transform.localScale = filter.transform.lossyScale * 0.9f;
-                gameObject.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
-                gameObject.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
-                MaterialMan.instance.SetValue(gameObject, ShaderProps._RippleDistance, 0.0f, false);
-                MaterialMan.instance.SetValue(gameObject, ShaderProps._ValueNoise, 0.0f, false);
-                Rigidbody rb = gameObject.AddComponent<Rigidbody>();
-                gameObject.AddComponent<BoxCollider>();
+                GameObject debris = new GameObject();
+                debris.layer = frag;
+                debris.transform.position = filter.transform.position;
+                debris.transform.rotation = filter.transform.rotation;
+                debris.transform.localScale = filter.transform.lossyScale * 0.9f;
+                debris.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
+                debris.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
+                MaterialMan.instance.SetValue(debris, ShaderProps._RippleDistance, 0.0f, false);
+                MaterialMan.instance.SetValue(debris, ShaderProps._ValueNoise, 0.0f, false);
+                Rigidbody rb = debris.AddComponent<Rigidbody>();
+                debris.AddComponent<BoxCollider>();
                 parts.Add(rb);
                 // The int overload excludes the maximum, so debris lasts 2 or 3 seconds.
-                gameObject.AddComponent<TimedDestruction>().Trigger(UnityEngine.Random.Range(2, 4));
+                debris.AddComponent<TimedDestruction>().Trigger(UnityEngine.Random.Range(2, 4));
             }
             if (parts.Count == 0)
                 return;
